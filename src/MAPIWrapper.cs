@@ -1610,7 +1610,7 @@ namespace FenleTix
                                                             ((Unknown)ab).Dispose();
                                                             ((Unknown)outFolder).Dispose();
                                                             ((Unknown)store).Dispose();
-                                                            throw new Exception("Cannot find Attachment :" + DocNode);
+                                                            throw new Exception("Cannot find Attachment :" + DocNode.InnerText);
                                                         }
 
 
@@ -1801,14 +1801,11 @@ namespace FenleTix
 
                         _NotValidRecords = null;
 
-                        toList = null;
-                        ccList = null;
-                        bccList = null;
-                        subject = null;
-                        // Attachment is set to null here. A second EmailItem with attachments
-                        // would hit String.IsNullOrEmpty and restart the list, but one with none
-                        // would call Split on null.
-                        Attachment = null;
+                        toList = "";
+                        ccList = "";
+                        bccList = "";
+                        subject = "";
+                        Attachment = "";
                         doc = null;
                     }
                 }

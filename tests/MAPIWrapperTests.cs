@@ -137,16 +137,30 @@ namespace MAPIWrapper.Tests
         }
 
         [Fact]
+        public void SendEmailXml_MissingAttachment_ThrowsWithPath()
+        {
+            string missing = profile + "\\missing.txt";
+            Exception ex = Assert.Throws<Exception>(() => mapi.SendEmail("<OutLook><EmailItems><EmailItem><To>Ann Lee</To><Subject>S</Subject><Body>B</Body>"
+                + "<Attachments><Attachment>" + missing + "</Attachment></Attachments></EmailItem></EmailItems></OutLook>"));
+
+            Assert.Equal("Cannot find Attachment :" + missing, ex.Message);
+        }
+
+        [Fact]
         public void SendBELMEVELEmail_SendsEachItemAndRemovesRenamedCopies()
         {
             string report = Attachment("report.txt", "abc");
 
             mapi.SendBELMEVELEmail("<OutLook><EmailItems><EmailItem><To>Ann Lee</To><CC>Bob</CC><Subject>One</Subject><Body>First</Body>"
-                + "<Attachments><Attachment FileName=\"renamed.txt\">" + report + "</Attachment></Attachments></EmailItem></EmailItems></OutLook>");
+                + "<Attachments><Attachment FileName=\"renamed.txt\">" + report + "</Attachment></Attachments></EmailItem>"
+                + "<EmailItem><To>Carol</To><Subject>Two</Subject><Body>Second</Body></EmailItem></EmailItems></OutLook>");
 
-            string sent = Assert.Single(Sent());
-            Assert.StartsWith("To: Ann Lee <ann.lee@example.com>" + Environment.NewLine + "Cc: Bob Stone <bob.stone@example.com>" + Environment.NewLine, sent);
-            Assert.Contains("Subject: One" + Environment.NewLine + "Attachment: renamed.txt (3 bytes)", sent);
+            string[] sent = Sent();
+            Assert.Equal(2, sent.Length);
+            Assert.StartsWith("To: Ann Lee <ann.lee@example.com>" + Environment.NewLine + "Cc: Bob Stone <bob.stone@example.com>" + Environment.NewLine, sent[0]);
+            Assert.Contains("Subject: One" + Environment.NewLine + "Attachment: renamed.txt (3 bytes)", sent[0]);
+            Assert.StartsWith("To: Carol Diaz <carol.diaz@example.com>" + Environment.NewLine + "Cc: " + Environment.NewLine, sent[1]);
+            Assert.DoesNotContain("Attachment:", sent[1]);
             Assert.False(File.Exists(report));
             Assert.False(File.Exists(profile + "\\renamed.txt"));
         }
