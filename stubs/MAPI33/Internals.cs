@@ -231,7 +231,7 @@ namespace __MAPI33__INTERNALS__
         internal AbEntry(MAPI.TYPE type, string key, Tags[] tags, string[] values)
         {
             Type = type;
-            Props.Add(new MapiBinary(Tags.PR_ENTRYID, Encoding.UTF8.GetBytes(key)));
+            Props.Add(new MapiBinary(Tags.PR_ENTRYID, Id(key).ab));
             for (int i = 0; i < tags.Length; i++)
             {
                 if (values[i] != "")
