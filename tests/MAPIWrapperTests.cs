@@ -105,22 +105,33 @@ namespace MAPIWrapper.Tests
             Assert.False(Directory.Exists(Path.Combine(profile, "sent")));
         }
 
-        [Fact]
-        public void SendEmailXml_SendsOneMailForEachItem()
+        /// <summary>
+        /// Two EmailItems: the first with a CC and the given attachment, the second with neither.
+        /// </summary>
+        private static string TwoItems(string attachment)
         {
-            string notes = Attachment("notes.txt", "12345");
+            return "<OutLook><EmailItems><EmailItem><To>Ann Lee</To><CC>Bob</CC><Subject>One</Subject><Body>First</Body>"
+                + "<Attachments>" + attachment + "</Attachments></EmailItem>"
+                + "<EmailItem><To>Carol</To><Subject>Two</Subject><Body>Second</Body></EmailItem></EmailItems></OutLook>";
+        }
 
-            mapi.SendEmail("<OutLook><EmailItems><EmailItem><To>Ann Lee</To><CC>Bob</CC><Subject>One</Subject><Body>First</Body>"
-                + "<Attachments><Attachment>" + notes + "</Attachment></Attachments></EmailItem>"
-                + "<EmailItem><To>Carol</To><Subject>Two</Subject><Body>Second</Body></EmailItem></EmailItems></OutLook>");
-
+        private void AssertTwoMailsSent(string attachmentLine)
+        {
             string[] sent = Sent();
             Assert.Equal(2, sent.Length);
-            Assert.StartsWith("To: Ann Lee <ann.lee@example.com>" + Environment.NewLine + "Cc: Bob Stone <bob.stone@example.com>", sent[0]);
-            Assert.Contains("Subject: One" + Environment.NewLine + "Attachment: notes.txt (5 bytes)", sent[0]);
+            Assert.StartsWith("To: Ann Lee <ann.lee@example.com>" + Environment.NewLine + "Cc: Bob Stone <bob.stone@example.com>" + Environment.NewLine, sent[0]);
+            Assert.Contains("Subject: One" + Environment.NewLine + attachmentLine, sent[0]);
             Assert.EndsWith("First", sent[0]);
             Assert.StartsWith("To: Carol Diaz <carol.diaz@example.com>" + Environment.NewLine + "Cc: " + Environment.NewLine, sent[1]);
             Assert.DoesNotContain("Attachment:", sent[1]);
+        }
+
+        [Fact]
+        public void SendEmailXml_SendsOneMailForEachItem()
+        {
+            mapi.SendEmail(TwoItems("<Attachment>" + Attachment("notes.txt", "12345") + "</Attachment>"));
+
+            AssertTwoMailsSent("Attachment: notes.txt (5 bytes)");
         }
 
         [Fact]
@@ -151,16 +162,9 @@ namespace MAPIWrapper.Tests
         {
             string report = Attachment("report.txt", "abc");
 
-            mapi.SendBELMEVELEmail("<OutLook><EmailItems><EmailItem><To>Ann Lee</To><CC>Bob</CC><Subject>One</Subject><Body>First</Body>"
-                + "<Attachments><Attachment FileName=\"renamed.txt\">" + report + "</Attachment></Attachments></EmailItem>"
-                + "<EmailItem><To>Carol</To><Subject>Two</Subject><Body>Second</Body></EmailItem></EmailItems></OutLook>");
+            mapi.SendBELMEVELEmail(TwoItems("<Attachment FileName=\"renamed.txt\">" + report + "</Attachment>"));
 
-            string[] sent = Sent();
-            Assert.Equal(2, sent.Length);
-            Assert.StartsWith("To: Ann Lee <ann.lee@example.com>" + Environment.NewLine + "Cc: Bob Stone <bob.stone@example.com>" + Environment.NewLine, sent[0]);
-            Assert.Contains("Subject: One" + Environment.NewLine + "Attachment: renamed.txt (3 bytes)", sent[0]);
-            Assert.StartsWith("To: Carol Diaz <carol.diaz@example.com>" + Environment.NewLine + "Cc: " + Environment.NewLine, sent[1]);
-            Assert.DoesNotContain("Attachment:", sent[1]);
+            AssertTwoMailsSent("Attachment: renamed.txt (3 bytes)");
             Assert.False(File.Exists(report));
             Assert.False(File.Exists(profile + "\\renamed.txt"));
         }
