@@ -1516,19 +1516,15 @@ namespace FenleTix
                                         props[0] = new MapiTypes.MapiString(Tags.PR_SUBJECT, subject);
                                         hr = _Msg.SetProps(props, out problems);
 
-                                        // body is null here on every pass, because it is cleared
-                                        // after each submit and only read from the element below.
-                                        // So the Body text is stored as HTML without converting
-                                        // newlines.
+                                        if (EmailNode.SelectSingleNode("Body") != null)
+                                        {
+                                            body = EmailNode.SelectSingleNode("Body").InnerText;
+                                        }
+
                                         if (body != null)
                                         {
                                             body = body.Replace("\n", "<br>");
                                             props = new MapiTypes.Value[1];
-                                        }
-
-                                        if (EmailNode.SelectSingleNode("Body") != null)
-                                        {
-                                            body = EmailNode.SelectSingleNode("Body").InnerText;
                                         }
 
                                         props[0] = new MapiTypes.MapiString(Tags.PR_BODY_HTML, body);
@@ -1805,6 +1801,7 @@ namespace FenleTix
                         ccList = "";
                         bccList = "";
                         subject = "";
+                        body = "";
                         Attachment = "";
                         doc = null;
                     }
@@ -1870,10 +1867,13 @@ namespace FenleTix
             }
             finally
             {
-                // The session opened above is always logged off and released, even when resolution
+                // The session opened above is logged off and released, even when resolution
                 // throws.
-                session.Logoff(IntPtr.Zero, MAPISession.FLAGS.NONE);
-                ((Unknown)session).Dispose();
+                if (session != null)
+                {
+                    session.Logoff(IntPtr.Zero, MAPISession.FLAGS.NONE);
+                    ((Unknown)session).Dispose();
+                }
 
                 MAPI33.MAPI.Uninitialize();
             }

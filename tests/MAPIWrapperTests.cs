@@ -106,24 +106,26 @@ namespace MAPIWrapper.Tests
         }
 
         /// <summary>
-        /// Two EmailItems: the first with a CC and the given attachment, the second with neither.
+        /// Two EmailItems: the first with a CC, a two-line body and the given attachment, the second
+        /// with none of them.
         /// </summary>
         private static string TwoItems(string attachment)
         {
-            return "<OutLook><EmailItems><EmailItem><To>Ann Lee</To><CC>Bob</CC><Subject>One</Subject><Body>First</Body>"
+            return "<OutLook><EmailItems><EmailItem><To>Ann Lee</To><CC>Bob</CC><Subject>One</Subject><Body>First\nline</Body>"
                 + "<Attachments>" + attachment + "</Attachments></EmailItem>"
-                + "<EmailItem><To>Carol</To><Subject>Two</Subject><Body>Second</Body></EmailItem></EmailItems></OutLook>";
+                + "<EmailItem><To>Carol</To><Subject>Two</Subject></EmailItem></EmailItems></OutLook>";
         }
 
-        private void AssertTwoMailsSent(string attachmentLine)
+        private void AssertTwoMailsSent(string attachmentLine, string firstBody)
         {
             string[] sent = Sent();
             Assert.Equal(2, sent.Length);
             Assert.StartsWith("To: Ann Lee <ann.lee@example.com>" + Environment.NewLine + "Cc: Bob Stone <bob.stone@example.com>" + Environment.NewLine, sent[0]);
             Assert.Contains("Subject: One" + Environment.NewLine + attachmentLine, sent[0]);
-            Assert.EndsWith("First", sent[0]);
+            Assert.EndsWith(firstBody, sent[0]);
             Assert.StartsWith("To: Carol Diaz <carol.diaz@example.com>" + Environment.NewLine + "Cc: " + Environment.NewLine, sent[1]);
             Assert.DoesNotContain("Attachment:", sent[1]);
+            Assert.DoesNotContain("First", sent[1]);
         }
 
         [Fact]
@@ -131,7 +133,7 @@ namespace MAPIWrapper.Tests
         {
             mapi.SendEmail(TwoItems("<Attachment>" + Attachment("notes.txt", "12345") + "</Attachment>"));
 
-            AssertTwoMailsSent("Attachment: notes.txt (5 bytes)");
+            AssertTwoMailsSent("Attachment: notes.txt (5 bytes)", "First<br>line");
         }
 
         [Fact]
@@ -164,7 +166,7 @@ namespace MAPIWrapper.Tests
 
             mapi.SendBELMEVELEmail(TwoItems("<Attachment FileName=\"renamed.txt\">" + report + "</Attachment>"));
 
-            AssertTwoMailsSent("Attachment: renamed.txt (3 bytes)");
+            AssertTwoMailsSent("Attachment: renamed.txt (3 bytes)", "First\nline");
             Assert.False(File.Exists(report));
             Assert.False(File.Exists(profile + "\\renamed.txt"));
         }
@@ -176,6 +178,8 @@ namespace MAPIWrapper.Tests
 
             Exception ex = Assert.Throws<Exception>(() => mapi.GetMapiRecipients("to", IntPtr.Zero, "Bob"));
 
+            Assert.Equal("Mapi logon failed with result: LOGON_FAILED", ex.Message);
+            ex = Assert.Throws<Exception>(() => mapi.AddressesToResolve("Bob", IntPtr.Zero));
             Assert.Equal("Mapi logon failed with result: LOGON_FAILED", ex.Message);
         }
     }
