@@ -87,10 +87,7 @@ namespace MAPIWrapper.Tests
         [Fact]
         public void SendEmail_SendsOneMailWithAttachment()
         {
-            string notes = Path.Combine(profile, "notes.txt");
-            File.WriteAllText(notes, "12345");
-
-            mapi.SendEmail("me", "Ann Lee", "Bob", "", "Report", "one\ntwo", new[] { notes }, true, "");
+            mapi.SendEmail("me", "Ann Lee", "Bob", "", "Report", "one\ntwo", new[] { Attachment("notes.txt", "12345") }, true, "");
 
             Assert.Equal(string.Join(Environment.NewLine, "To: Ann Lee <ann.lee@example.com>", "Cc: Bob Stone <bob.stone@example.com>", "Bcc: ",
                 "Subject: Report", "Attachment: notes.txt (5 bytes)", "", "one<br>two"), Assert.Single(Sent()));
