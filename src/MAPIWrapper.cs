@@ -1355,11 +1355,9 @@ namespace FenleTix
 
                 }
 
-                foreach (XmlNode EmailNode in _EmailAddresses)
+                using (mapiSession)
                 {
-                    // The using block disposes the session after the first item. A second
-                    // EmailItem would then use a disposed session.
-                    using (mapiSession)
+                    foreach (XmlNode EmailNode in _EmailAddresses)
                     {
                         hr = mapiSession.GetMsgStoresTable(0, out IMAPITable storesTable);
 
@@ -1702,9 +1700,9 @@ namespace FenleTix
                 Error hr = MAPI.LogonEx(IntPtr.Zero, null, null, MAPI_FLAGS_USEDEFAULT | MAPI.FLAGS.EXTENDED | MAPI.FLAGS.NO_MAIL, out _MAPI);
 
 
-                foreach (XmlNode DocNode in _EmailAddresses)
+                using (_MAPI)
                 {
-                    using (_MAPI)
+                    foreach (XmlNode DocNode in _EmailAddresses)
                     {
                         if (DocNode.SelectSingleNode("To") != null)
                         {

@@ -12,13 +12,13 @@ using MAPI33.MapiTypes;
 namespace __MAPI33__INTERNALS__
 {
     /// <summary>
-    /// Every MAPI object: its properties. Dispose leaves it usable.
+    /// Every MAPI object: its properties. Dispose leaves it usable, but for a session.
     /// </summary>
     public class Unknown : IUnknown
     {
         internal readonly List<Value> Props = new List<Value>();
 
-        public void Dispose()
+        public virtual void Dispose()
         {
         }
 
@@ -71,12 +71,16 @@ namespace __MAPI33__INTERNALS__
         }
     }
 
+    /// <summary>
+    /// A logon to the profile. Once disposed it is released, and every later call throws.
+    /// </summary>
     public class MAPISession : Unknown, IMAPISession
     {
         public enum FLAGS { NONE, MODIFY }
 
         internal readonly string Dir;
         private readonly MsgStore store;
+        private bool released;
 
         public MAPISession(string dir)
         {
@@ -84,20 +88,34 @@ namespace __MAPI33__INTERNALS__
             store = new MsgStore(dir);
         }
 
+        public override void Dispose()
+        {
+            released = true;
+        }
+
+        private void Check()
+        {
+            if (released)
+                throw new ObjectDisposedException("MAPISession");
+        }
+
         public Error OpenAddressBook(IntPtr uiParam, Guid iid, int flags, out IAddrBook ab)
         {
+            Check();
             ab = new AddrBook(Dir);
             return Error.SUCCESS;
         }
 
         public Error GetMsgStoresTable(int flags, out IMAPITable table)
         {
+            Check();
             table = new Table(store);
             return Error.SUCCESS;
         }
 
         public Error OpenEntry(ENTRYID id, Guid iid, FLAGS flags, out MAPI.TYPE type, out IUnknown obj)
         {
+            Check();
             type = MAPI.TYPE.STORE;
             obj = Key(id) == "STORE" ? store : null;
             return obj == null ? Error.NOT_FOUND : Error.SUCCESS;
@@ -105,6 +123,7 @@ namespace __MAPI33__INTERNALS__
 
         public Error Logoff(IntPtr uiParam, FLAGS flags)
         {
+            Check();
             return Error.SUCCESS;
         }
     }
