@@ -1817,8 +1817,8 @@ namespace FenleTix
         }
         /// <summary>
         /// Resolves each ';'-separated name through ResolveName and joins the results, each
-        /// followed by ';'. For example, "ann;bob" gives "a@x;b@y;" in SMTP mode. A null result
-        /// from ResolveName throws here.
+        /// followed by ';'. For example, "ann;bob" gives "a@x;b@y;" in SMTP mode. A name that
+        /// ResolveName gives no pair for is kept as typed, as a cancelled dialog keeps it.
         /// </summary>
         public string AddressesToResolve(string To, IntPtr _Handle)
         {
@@ -1845,6 +1845,8 @@ namespace FenleTix
                 foreach (string _Da in _All)
                 {
                     _Val = ResolveName(_Da, _Handle);
+                    if (_Val == null || _Val.Length == 0)
+                        _Val = new string[] { _Da, _Da };
 
                     if (_BELMEVELReturnType == BELMEVELReturnType.BELMEVEL_SMTP_Email_Address)
                     {

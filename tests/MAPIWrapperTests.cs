@@ -21,6 +21,7 @@ namespace MAPIWrapper.Tests
                 "MAILUSER\tBob Stone\tBob\tStone\tbob.stone@example.com",
                 "MAILUSER\tCarol Diaz\tCarol\tDiaz\tcarol.diaz@example.com",
                 "DISTLIST\tSales Team\t\t\tbob.stone@example.com;carol.diaz@example.com",
+                "MAILUSER\tDan Fax\tDan\tFax\t",
             });
             Environment.SetEnvironmentVariable("MAPI33_PROFILE", profile);
         }
@@ -77,6 +78,7 @@ namespace MAPIWrapper.Tests
         [InlineData("Ann Lee;Bob", "ann.lee@example.com;bob.stone@example.com;")]
         [InlineData("Nobody;Bob", "Nobody;bob.stone@example.com;")]
         [InlineData("Ann", "Ann;")]
+        [InlineData("Dan Fax;Bob", "Dan Fax;bob.stone@example.com;")]
         public void AddressesToResolve_GivesAddressesOrUnresolvedNamesBack(string to, string expected)
         {
             mapi._BELMEVELReturnType = FenleTix.MAPIWrapper.BELMEVELReturnType.BELMEVEL_SMTP_Email_Address;
