@@ -198,7 +198,8 @@ namespace FenleTix
             }
             finally
             {
-
+                // The using block has disposed the session, so the field no longer holds it.
+                session = null;
                 // Uninitialize runs on every exit path, balancing the Initialize at the top.
                 MAPI33.MAPI.Uninitialize();
             }
@@ -381,7 +382,7 @@ namespace FenleTix
             }
             finally
             {
-
+                session = null;
                 MAPI33.MAPI.Uninitialize();
             }
         }
@@ -769,7 +770,7 @@ namespace FenleTix
             }
             finally
             {
-
+                session = null;
                 MAPI33.MAPI.Uninitialize();
             }
         }
@@ -1262,6 +1263,7 @@ namespace FenleTix
                             }
                         }
                     }
+                    mapiSession.Logoff(IntPtr.Zero, MAPISession.FLAGS.NONE);
                 }
             }
             catch (Exception ex)
@@ -1270,15 +1272,14 @@ namespace FenleTix
             }
             finally
             {
-                // This cleans up the class field 'session', not mapiSession. It only does so when
-                // that field was set by an earlier resolve call.
+                // mapiSession is logged off above. The class field 'session' is cleared by the
+                // calls that set it, so it is null here unless one of them is still running.
                 if (session != null)
                 {
                     session.Logoff(IntPtr.Zero, MAPISession.FLAGS.NONE);
                     ((Unknown)session).Dispose();
-                    MAPI33.MAPI.Uninitialize();
                 }
-
+                MAPI33.MAPI.Uninitialize();
             }
         }
 
@@ -1653,6 +1654,7 @@ namespace FenleTix
                             }
                         }
                     }
+                    mapiSession.Logoff(IntPtr.Zero, MAPISession.FLAGS.NONE);
                 }
 
                 to = null;
@@ -1672,9 +1674,8 @@ namespace FenleTix
                 {
                     session.Logoff(IntPtr.Zero, MAPISession.FLAGS.NONE);
                     ((Unknown)session).Dispose();
-                    MAPI33.MAPI.Uninitialize();
                 }
-
+                MAPI33.MAPI.Uninitialize();
             }
         }
 
@@ -1803,14 +1804,17 @@ namespace FenleTix
                         Attachment = "";
                         doc = null;
                     }
+                    _MAPI.Logoff(IntPtr.Zero, MAPISession.FLAGS.NONE);
                 }
-
-                MAPI33.MAPI.Uninitialize();
             }
 
             catch (Exception ex)
             {
                 throw ex;
+            }
+            finally
+            {
+                MAPI33.MAPI.Uninitialize();
             }
 
 
@@ -1873,6 +1877,7 @@ namespace FenleTix
                 {
                     session.Logoff(IntPtr.Zero, MAPISession.FLAGS.NONE);
                     ((Unknown)session).Dispose();
+                    session = null;
                 }
 
                 MAPI33.MAPI.Uninitialize();
