@@ -307,9 +307,9 @@ namespace FenleTix
                         if (hr == Error.USER_CANCEL)
                         {
                             sbResult.Append("<EmailRecipients>");
-                            sbResult.Append("<To>" + ToList + "</To>");
-                            sbResult.Append("<Cc>" + CCList + "</Cc>");
-                            sbResult.Append("<BCc>" + BccList + "</BCc>");
+                            sbResult.Append("<To>" + System.Security.SecurityElement.Escape(ToList) + "</To>");
+                            sbResult.Append("<Cc>" + System.Security.SecurityElement.Escape(CCList) + "</Cc>");
+                            sbResult.Append("<BCc>" + System.Security.SecurityElement.Escape(BccList) + "</BCc>");
                             sbResult.Append("</EmailRecipients>");
 
                             return sbResult.ToString();
@@ -367,11 +367,11 @@ namespace FenleTix
 
                 }
 
-                // The values are concatenated without XML escaping.
+                // The values are escaped, as a name may hold '&' or '<'.
                 sbResult.Append("<EmailRecipients>");
-                sbResult.Append("<To>" + ToEmailList + "</To>");
-                sbResult.Append("<Cc>" + CcEmailList + "</Cc>");
-                sbResult.Append("<BCc>" + BccEmailList + "</BCc>");
+                sbResult.Append("<To>" + System.Security.SecurityElement.Escape(ToEmailList) + "</To>");
+                sbResult.Append("<Cc>" + System.Security.SecurityElement.Escape(CcEmailList) + "</Cc>");
+                sbResult.Append("<BCc>" + System.Security.SecurityElement.Escape(BccEmailList) + "</BCc>");
                 sbResult.Append("</EmailRecipients>");
 
                 return sbResult.ToString();
@@ -757,9 +757,9 @@ namespace FenleTix
                 }
 
                 sbResult.Append("<EmailRecipients>");
-                sbResult.Append("<To>" + ToEmailList + "</To>");
-                sbResult.Append("<Cc>" + CcEmailList + "</Cc>");
-                sbResult.Append("<BCc>" + BccEmailList + "</BCc>");
+                sbResult.Append("<To>" + System.Security.SecurityElement.Escape(ToEmailList) + "</To>");
+                sbResult.Append("<Cc>" + System.Security.SecurityElement.Escape(CcEmailList) + "</Cc>");
+                sbResult.Append("<BCc>" + System.Security.SecurityElement.Escape(BccEmailList) + "</BCc>");
                 sbResult.Append("</EmailRecipients>");
 
                 return sbResult.ToString();
@@ -1545,13 +1545,13 @@ namespace FenleTix
                                             {
                                                 // An Attachment with a FileName attribute is first
                                                 // copied beside its source under that name, so the
-                                                // mail shows that name. The source path must contain
-                                                // a backslash.
+                                                // mail shows that name. A bare file name is copied in
+                                                // the current folder.
                                                 if (DocNode.Attributes.GetNamedItem("FileName") != null)
                                                 {
                                                     string strVal = DocNode.InnerText.ToString();
                                                     int liLastIndexOf = strVal.LastIndexOf("\\");
-                                                    string strPath = strVal.Substring(0, liLastIndexOf);
+                                                    string strPath = liLastIndexOf < 0 ? "." : strVal.Substring(0, liLastIndexOf);
                                                     string AttachFilename = DocNode.Attributes.GetNamedItem("FileName").Value;
                                                     arList.Add(strVal);
                                                     System.IO.File.Copy(strVal, strPath + "\\" + AttachFilename, true);
@@ -1744,7 +1744,7 @@ namespace FenleTix
                                 {
                                     string strVal = childDocumentNode.InnerText.ToString();
                                     int liLastIndexOf = strVal.LastIndexOf("\\");
-                                    string strPath = strVal.Substring(0, liLastIndexOf);
+                                    string strPath = liLastIndexOf < 0 ? "." : strVal.Substring(0, liLastIndexOf);
                                     string AttachFilename = childDocumentNode.Attributes.GetNamedItem("FileName").Value;
 
                                     // Both the original file and its renamed copy are queued for
@@ -1953,7 +1953,8 @@ namespace FenleTix
             }
             catch (Exception)
             {
-                ((Unknown)ab).Dispose();
+                if (ab != null)
+                    ((Unknown)ab).Dispose();
                 return null;
 
             }
