@@ -1431,13 +1431,21 @@ namespace FenleTix
 
                                         if (hr == Error.NOT_FOUND)
                                         {
-                                            hr = ab.CreateOneOff(to, "SMTP", to, AddrBook.FLAGS.NONE, out oneOffId);
-                                            abEntries[0] = new ADRENTRY(5);
-                                            abEntries[0].PropVals[(int)oneoff._DISPLAY_NAME] = new MapiTypes.MapiString(Tags.PR_DISPLAY_NAME, to);
-                                            abEntries[0].PropVals[(int)oneoff._ADDRTYPE] = new MapiTypes.MapiString(Tags.PR_ADDRTYPE, "SMTP");
-                                            abEntries[0].PropVals[(int)oneoff._EMAIL_ADDRESS] = new MapiTypes.MapiString(Tags.PR_EMAIL_ADDRESS, to);
-                                            abEntries[0].PropVals[(int)oneoff._RECIPIENT_TYPE] = new MapiTypes.MapiInt32(Tags.PR_RECIPIENT_TYPE, 1);
-                                            abEntries[0].PropVals[(int)oneoff.NUM_RECIP_PROPS] = new MapiTypes.MapiBinary(Tags.PR_ENTRYID, oneOffId.ab);
+                                            // Each part that did not resolve becomes a one-off SMTP
+                                            // recipient in its own slot.
+                                            ENTRYID[] found = GetEntryIdsFromABEntries(abEntries);
+                                            for (int i = 0; i < tos.Length; i++)
+                                            {
+                                                if (found[i] != null)
+                                                    continue;
+                                                hr = ab.CreateOneOff(tos[i], "SMTP", tos[i], AddrBook.FLAGS.NONE, out oneOffId);
+                                                abEntries[i] = new ADRENTRY(5);
+                                                abEntries[i].PropVals[(int)oneoff._DISPLAY_NAME] = new MapiTypes.MapiString(Tags.PR_DISPLAY_NAME, tos[i]);
+                                                abEntries[i].PropVals[(int)oneoff._ADDRTYPE] = new MapiTypes.MapiString(Tags.PR_ADDRTYPE, "SMTP");
+                                                abEntries[i].PropVals[(int)oneoff._EMAIL_ADDRESS] = new MapiTypes.MapiString(Tags.PR_EMAIL_ADDRESS, tos[i]);
+                                                abEntries[i].PropVals[(int)oneoff._RECIPIENT_TYPE] = new MapiTypes.MapiInt32(Tags.PR_RECIPIENT_TYPE, 1);
+                                                abEntries[i].PropVals[(int)oneoff.NUM_RECIP_PROPS] = new MapiTypes.MapiBinary(Tags.PR_ENTRYID, oneOffId.ab);
+                                            }
                                             hr = ab.ResolveName(IntPtr.Zero, AddrBook.FLAGS.NONE, null, ref abEntries);
                                         }
                                         hr = _Msg.ModifyRecipients(Message.FLAGS.MODRECIP_ADD, abEntries);
@@ -1463,13 +1471,21 @@ namespace FenleTix
 
                                             if (hr == Error.NOT_FOUND)
                                             {
-                                                hr = ab.CreateOneOff(cc, "SMTP", cc, AddrBook.FLAGS.NONE, out oneOffId);
-                                                abEntries[0] = new ADRENTRY(5);
-                                                abEntries[0].PropVals[(int)oneoff._DISPLAY_NAME] = new MapiTypes.MapiString(Tags.PR_DISPLAY_NAME, cc);
-                                                abEntries[0].PropVals[(int)oneoff._ADDRTYPE] = new MapiTypes.MapiString(Tags.PR_ADDRTYPE, "SMTP");
-                                                abEntries[0].PropVals[(int)oneoff._EMAIL_ADDRESS] = new MapiTypes.MapiString(Tags.PR_EMAIL_ADDRESS, cc);
-                                                abEntries[0].PropVals[(int)oneoff._RECIPIENT_TYPE] = new MapiTypes.MapiInt32(Tags.PR_RECIPIENT_TYPE, 2);
-                                                abEntries[0].PropVals[(int)oneoff.NUM_RECIP_PROPS] = new MapiTypes.MapiBinary(Tags.PR_ENTRYID, oneOffId.ab);
+                                                // Each part that did not resolve becomes a one-off SMTP
+                                                // recipient in its own slot.
+                                                ENTRYID[] found = GetEntryIdsFromABEntries(abEntries);
+                                                for (int i = 0; i < tos.Length; i++)
+                                                {
+                                                    if (found[i] != null)
+                                                        continue;
+                                                    hr = ab.CreateOneOff(tos[i], "SMTP", tos[i], AddrBook.FLAGS.NONE, out oneOffId);
+                                                    abEntries[i] = new ADRENTRY(5);
+                                                    abEntries[i].PropVals[(int)oneoff._DISPLAY_NAME] = new MapiTypes.MapiString(Tags.PR_DISPLAY_NAME, tos[i]);
+                                                    abEntries[i].PropVals[(int)oneoff._ADDRTYPE] = new MapiTypes.MapiString(Tags.PR_ADDRTYPE, "SMTP");
+                                                    abEntries[i].PropVals[(int)oneoff._EMAIL_ADDRESS] = new MapiTypes.MapiString(Tags.PR_EMAIL_ADDRESS, tos[i]);
+                                                    abEntries[i].PropVals[(int)oneoff._RECIPIENT_TYPE] = new MapiTypes.MapiInt32(Tags.PR_RECIPIENT_TYPE, 2);
+                                                    abEntries[i].PropVals[(int)oneoff.NUM_RECIP_PROPS] = new MapiTypes.MapiBinary(Tags.PR_ENTRYID, oneOffId.ab);
+                                                }
                                             }
                                             hr = _Msg.ModifyRecipients(Message.FLAGS.MODRECIP_ADD, abEntries);
                                         }
@@ -1495,13 +1511,21 @@ namespace FenleTix
                                             hr = ab.ResolveName(IntPtr.Zero, AddrBook.FLAGS.NONE, null, ref abEntries);
                                             if (hr == Error.NOT_FOUND)
                                             {
-                                                hr = ab.CreateOneOff(bcc, "SMTP", bcc, AddrBook.FLAGS.NONE, out oneOffId);
-                                                abEntries[0] = new ADRENTRY(5);
-                                                abEntries[0].PropVals[(int)oneoff._DISPLAY_NAME] = new MapiTypes.MapiString(Tags.PR_DISPLAY_NAME, bcc);
-                                                abEntries[0].PropVals[(int)oneoff._ADDRTYPE] = new MapiTypes.MapiString(Tags.PR_ADDRTYPE, "SMTP");
-                                                abEntries[0].PropVals[(int)oneoff._EMAIL_ADDRESS] = new MapiTypes.MapiString(Tags.PR_EMAIL_ADDRESS, bcc);
-                                                abEntries[0].PropVals[(int)oneoff._RECIPIENT_TYPE] = new MapiTypes.MapiInt32(Tags.PR_RECIPIENT_TYPE, 3);
-                                                abEntries[0].PropVals[(int)oneoff.NUM_RECIP_PROPS] = new MapiTypes.MapiBinary(Tags.PR_ENTRYID, oneOffId.ab);
+                                                // Each part that did not resolve becomes a one-off SMTP
+                                                // recipient in its own slot.
+                                                ENTRYID[] found = GetEntryIdsFromABEntries(abEntries);
+                                                for (int i = 0; i < tos.Length; i++)
+                                                {
+                                                    if (found[i] != null)
+                                                        continue;
+                                                    hr = ab.CreateOneOff(tos[i], "SMTP", tos[i], AddrBook.FLAGS.NONE, out oneOffId);
+                                                    abEntries[i] = new ADRENTRY(5);
+                                                    abEntries[i].PropVals[(int)oneoff._DISPLAY_NAME] = new MapiTypes.MapiString(Tags.PR_DISPLAY_NAME, tos[i]);
+                                                    abEntries[i].PropVals[(int)oneoff._ADDRTYPE] = new MapiTypes.MapiString(Tags.PR_ADDRTYPE, "SMTP");
+                                                    abEntries[i].PropVals[(int)oneoff._EMAIL_ADDRESS] = new MapiTypes.MapiString(Tags.PR_EMAIL_ADDRESS, tos[i]);
+                                                    abEntries[i].PropVals[(int)oneoff._RECIPIENT_TYPE] = new MapiTypes.MapiInt32(Tags.PR_RECIPIENT_TYPE, 3);
+                                                    abEntries[i].PropVals[(int)oneoff.NUM_RECIP_PROPS] = new MapiTypes.MapiBinary(Tags.PR_ENTRYID, oneOffId.ab);
+                                                }
                                             }
                                             hr = _Msg.ModifyRecipients(Message.FLAGS.MODRECIP_ADD, abEntries);
                                         }

@@ -140,11 +140,11 @@ namespace MAPIWrapper.Tests
         {
             string report = Attachment("report.txt", "abc");
 
-            mapi.SendEmail("<OutLook><EmailItems><EmailItem><To>someone@elsewhere.org</To><Subject>S</Subject><Body>B</Body>"
+            mapi.SendEmail("<OutLook><EmailItems><EmailItem><To>Bob;someone@elsewhere.org</To><Subject>S</Subject><Body>B</Body>"
                 + "<Attachments><Attachment FileName=\"renamed.txt\">" + report + "</Attachment></Attachments></EmailItem></EmailItems></OutLook>");
 
             string sent = Assert.Single(Sent());
-            Assert.StartsWith("To: someone@elsewhere.org <someone@elsewhere.org>", sent);
+            Assert.StartsWith("To: Bob Stone <bob.stone@example.com>; someone@elsewhere.org <someone@elsewhere.org>" + Environment.NewLine, sent);
             Assert.Contains("Attachment: renamed.txt (3 bytes)", sent);
         }
 
