@@ -48,8 +48,7 @@ namespace FenleTix
             hr = MAPI.LogonEx(myHandle, null, null, MAPI_FLAGS_USEDEFAULT | MAPI.FLAGS.EXTENDED | MAPI.FLAGS.NO_MAIL, out session);
             if (hr == Error.SUCCESS)
             {
-                if (hr == Error.SUCCESS)
-                    CanQuery = true;
+                CanQuery = true;
             }
             else
             {
@@ -216,8 +215,7 @@ namespace FenleTix
             hr = MAPI.LogonEx(myHandle, null, null, MAPI_FLAGS_USEDEFAULT | MAPI.FLAGS.EXTENDED | MAPI.FLAGS.NO_MAIL, out session);
             if (hr == Error.SUCCESS)
             {
-                if (hr == Error.SUCCESS)
-                    CanQuery = true;
+                CanQuery = true;
             }
             else
             {
@@ -629,8 +627,7 @@ namespace FenleTix
             hr = MAPI.LogonEx(myHandle, null, null, MAPI_FLAGS_USEDEFAULT | MAPI.FLAGS.EXTENDED | MAPI.FLAGS.NO_MAIL, out session);
             if (hr == Error.SUCCESS)
             {
-                if (hr == Error.SUCCESS)
-                    CanQuery = true;
+                CanQuery = true;
             }
             else
             {
@@ -1857,8 +1854,7 @@ namespace FenleTix
 
                 if (hr == Error.SUCCESS)
                 {
-                    if (hr == Error.SUCCESS)
-                        CanQuery = true;
+                    CanQuery = true;
                 }
                 else
                 {
