@@ -10,7 +10,6 @@ using AddrBook = __MAPI33__INTERNALS__.AddrBook;
 using MAPISession = __MAPI33__INTERNALS__.MAPISession;
 using MsgStore = __MAPI33__INTERNALS__.MsgStore;
 using Message = __MAPI33__INTERNALS__.Message;
-using Unknown = __MAPI33__INTERNALS__.Unknown;
 
 namespace FenleTix
 {
@@ -412,7 +411,7 @@ namespace FenleTix
                 // null.
                 if (hr != Error.SUCCESS)
                 {
-                    ((Unknown)ab).Dispose();
+                    ab.Dispose();
                     return new string[0][];
                 }
 
@@ -507,7 +506,7 @@ namespace FenleTix
                                     }
                                 }
 
-                                ((Unknown)mu).Dispose();
+                                mu.Dispose();
                                 mu = null;
                             }
 
@@ -555,7 +554,7 @@ namespace FenleTix
 
                                 }
 
-                                ((Unknown)dl).Dispose();
+                                dl.Dispose();
                                 dl = null;
                             }
                         }
@@ -563,7 +562,7 @@ namespace FenleTix
                         // A row with no address is discarded even when a display name was found.
                         if ((tmp[1]) != null && (tmp[1]).Length > 0)
                             resolvedentries.Add(tmp);
-                        ((Unknown)obj).Dispose();
+                        obj.Dispose();
                         obj = null;
 
                     }
@@ -577,11 +576,11 @@ namespace FenleTix
             }
 
             if (ab != null)
-                ((Unknown)ab).Dispose();
+                ab.Dispose();
             if (obj != null)
-                ((Unknown)obj).Dispose();
+                obj.Dispose();
             if (mu != null)
-                ((Unknown)mu).Dispose();
+                mu.Dispose();
 
             return (string[][])resolvedentries.ToArray(typeof(string[]));
         }
@@ -1207,9 +1206,9 @@ namespace FenleTix
 
                                                 if (!(System.IO.File.Exists(attachment)))
                                                 {
-                                                    ((Unknown)ab).Dispose();
-                                                    ((Unknown)outFolder).Dispose();
-                                                    ((Unknown)store).Dispose();
+                                                    ab.Dispose();
+                                                    outFolder.Dispose();
+                                                    store.Dispose();
                                                     throw new Exception("Cannot find Attachment :" + attachment);
                                                 }
 
@@ -1274,7 +1273,7 @@ namespace FenleTix
                 if (session != null)
                 {
                     session.Logoff(IntPtr.Zero, MAPISession.FLAGS.NONE);
-                    ((Unknown)session).Dispose();
+                    session.Dispose();
                 }
                 MAPI33.MAPI.Uninitialize();
             }
@@ -1585,9 +1584,9 @@ namespace FenleTix
 
                                                         if (!(System.IO.File.Exists(strPath + "\\" + AttachFilename)))
                                                         {
-                                                            ((Unknown)ab).Dispose();
-                                                            ((Unknown)outFolder).Dispose();
-                                                            ((Unknown)store).Dispose();
+                                                            ab.Dispose();
+                                                            outFolder.Dispose();
+                                                            store.Dispose();
                                                             throw new Exception("Cannot find Attachment :" + strPath + "\\" + AttachFilename);
                                                         }
 
@@ -1623,9 +1622,9 @@ namespace FenleTix
 
                                                         if (!(System.IO.File.Exists(DocNode.InnerText)))
                                                         {
-                                                            ((Unknown)ab).Dispose();
-                                                            ((Unknown)outFolder).Dispose();
-                                                            ((Unknown)store).Dispose();
+                                                            ab.Dispose();
+                                                            outFolder.Dispose();
+                                                            store.Dispose();
                                                             throw new Exception("Cannot find Attachment :" + DocNode.InnerText);
                                                         }
 
@@ -1694,7 +1693,7 @@ namespace FenleTix
                 if (session != null)
                 {
                     session.Logoff(IntPtr.Zero, MAPISession.FLAGS.NONE);
-                    ((Unknown)session).Dispose();
+                    session.Dispose();
                 }
                 MAPI33.MAPI.Uninitialize();
             }
@@ -1896,7 +1895,7 @@ namespace FenleTix
                 if (session != null)
                 {
                     session.Logoff(IntPtr.Zero, MAPISession.FLAGS.NONE);
-                    ((Unknown)session).Dispose();
+                    session.Dispose();
                     session = null;
                 }
 
@@ -1924,7 +1923,7 @@ namespace FenleTix
 
                 if (hr != Error.SUCCESS)
                 {
-                    ((Unknown)ab).Dispose();
+                    ab.Dispose();
                     return null;
                 }
 
@@ -1965,7 +1964,7 @@ namespace FenleTix
                     tmp = null;
 
                 }
-                ((Unknown)ab).Dispose();
+                ab.Dispose();
                 // With other errors, emails still holds the empty array made at the start, so the
                 // caller gets a zero-length array. If normalizing drops the entry, emails is empty
                 // and this index throws, which the catch below turns into null.
@@ -1974,7 +1973,7 @@ namespace FenleTix
             catch (Exception)
             {
                 if (ab != null)
-                    ((Unknown)ab).Dispose();
+                    ab.Dispose();
                 return null;
 
             }
