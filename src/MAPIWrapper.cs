@@ -42,7 +42,7 @@ namespace FenleTix
         {
             Error hr = MAPI.Initialize(null);
             // NO_MAIL logs on without starting the mail spooler, which is enough for reading the
-            // address book. The session is stored in a field because NormalizeAddressEnties reads
+            // address book. The session is stored in a field because NormalizeAddressEntries reads
             // it.
             hr = MAPI.LogonEx(myHandle, null, null, MAPI_FLAGS_USEDEFAULT | MAPI.FLAGS.EXTENDED | MAPI.FLAGS.NO_MAIL, out session);
             if (hr == Error.SUCCESS)
@@ -125,7 +125,7 @@ namespace FenleTix
                         hr = ab.ResolveName(IntPtr.Zero, AddrBook.FLAGS.NONE, null, ref abEntries);
 
                         //Normalize address entries
-                        emails = NormalizeAddressEnties(GetEntryIdsFromABEntries(abEntries));
+                        emails = NormalizeAddressEntries(GetEntryIdsFromABEntries(abEntries));
 
                         if ((emails != null) && (emails.Length > 0))
                         {
@@ -323,13 +323,13 @@ namespace FenleTix
                                 case "to":
                                     // Selects the entries the dialog put in well i. This relies on
                                     // MAPI tagging well i with recipient type i + 1.
-                                    ToEmails = NormalizeAddressEnties(GetEntryIdsFromABEntries(abEntries, (i + 1)));
+                                    ToEmails = NormalizeAddressEntries(GetEntryIdsFromABEntries(abEntries, (i + 1)));
                                     break;
                                 case "cc":
-                                    CcEmails = NormalizeAddressEnties(GetEntryIdsFromABEntries(abEntries, (i + 1)));
+                                    CcEmails = NormalizeAddressEntries(GetEntryIdsFromABEntries(abEntries, (i + 1)));
                                     break;
                                 case "bcc":
-                                    BccEmails = NormalizeAddressEnties(GetEntryIdsFromABEntries(abEntries, (i + 1)));
+                                    BccEmails = NormalizeAddressEntries(GetEntryIdsFromABEntries(abEntries, (i + 1)));
                                     break;
 
                                 default:
@@ -390,7 +390,7 @@ namespace FenleTix
         /// dropped, so the result can be shorter than the input. Any exception is swallowed and
         /// whatever was collected so far is returned.
         /// </summary>
-        private string[][] NormalizeAddressEnties(ENTRYID[] eids)
+        private string[][] NormalizeAddressEntries(ENTRYID[] eids)
         {
             IAddrBook ab = null;
             IUnknown obj = null;
@@ -715,13 +715,13 @@ namespace FenleTix
                             switch (RecipientType[i].ToLower())
                             {
                                 case "to":
-                                    ToEmails = NormalizeAddressEnties(GetEntryIdsFromABEntries(abEntries, (i + 1)));
+                                    ToEmails = NormalizeAddressEntries(GetEntryIdsFromABEntries(abEntries, (i + 1)));
                                     break;
                                 case "cc":
-                                    CcEmails = NormalizeAddressEnties(GetEntryIdsFromABEntries(abEntries, (i + 1)));
+                                    CcEmails = NormalizeAddressEntries(GetEntryIdsFromABEntries(abEntries, (i + 1)));
                                     break;
                                 case "bcc":
-                                    BccEmails = NormalizeAddressEnties(GetEntryIdsFromABEntries(abEntries, (i + 1)));
+                                    BccEmails = NormalizeAddressEntries(GetEntryIdsFromABEntries(abEntries, (i + 1)));
                                     break;
 
                                 default:
@@ -771,7 +771,7 @@ namespace FenleTix
             }
         }
         /// <summary>
-        /// Joins pairs from NormalizeAddressEnties into one string. It uses [1] (address) in SMTP
+        /// Joins pairs from NormalizeAddressEntries into one string. It uses [1] (address) in SMTP
         /// mode and [0] (name) otherwise, with an empty name falling back to the address. A single
         /// pair gets no ';'. Several pairs each end with ';', for example "a@x;b@y;". An empty
         /// input gives "".
@@ -832,7 +832,7 @@ namespace FenleTix
             {
                 // The array is sized by how many entries carry a matching PR_RECIPIENT_TYPE, not
                 // by how many carry PR_ENTRYID. Slots whose entry has no entry id stay null, and
-                // NormalizeAddressEnties skips those nulls.
+                // NormalizeAddressEntries skips those nulls.
                 ENTRYID[] eids = new ENTRYID[GetEntriesLength(abe, EmailAddressType)];
                 int z = 0;
                 int _EntrySet = 0;
@@ -1947,7 +1947,7 @@ namespace FenleTix
 
                 if (hr == Error.SUCCESS)
                 {
-                    emails = NormalizeAddressEnties(GetEntryIdsFromABEntries(abEntries));
+                    emails = NormalizeAddressEntries(GetEntryIdsFromABEntries(abEntries));
                 }
 
 
