@@ -1086,7 +1086,7 @@ namespace FenleTix
                                     ADRENTRY[] abEntries = new ADRENTRY[tos.Length];
                                     for (int i = 0; i < tos.Length; i++)
                                     {
-                                        abEntries[i] = new ADRENTRY(4);
+                                        abEntries[i] = new ADRENTRY((int)oneoff.NUM_RECIP_PROPS);
                                         abEntries[i].PropVals[(int)oneoff._DISPLAY_NAME] = new MapiTypes.MapiString(Tags.PR_DISPLAY_NAME, tos[i]);
                                         abEntries[i].PropVals[(int)oneoff._ADDRTYPE] = new MapiTypes.MapiString(Tags.PR_ADDRTYPE, "SMTP");
                                         abEntries[i].PropVals[(int)oneoff._EMAIL_ADDRESS] = new MapiTypes.MapiString(Tags.PR_EMAIL_ADDRESS, tos[i]);
@@ -1126,7 +1126,7 @@ namespace FenleTix
                                         abEntries = new ADRENTRY[tos.Length];
                                         for (int i = 0; i < tos.Length; i++)
                                         {
-                                            abEntries[i] = new ADRENTRY(4);
+                                            abEntries[i] = new ADRENTRY((int)oneoff.NUM_RECIP_PROPS);
                                             abEntries[i].PropVals[(int)oneoff._DISPLAY_NAME] = new MapiTypes.MapiString(Tags.PR_DISPLAY_NAME, tos[i]);
                                             abEntries[i].PropVals[(int)oneoff._ADDRTYPE] = new MapiTypes.MapiString(Tags.PR_ADDRTYPE, "SMTP");
                                             abEntries[i].PropVals[(int)oneoff._EMAIL_ADDRESS] = new MapiTypes.MapiString(Tags.PR_EMAIL_ADDRESS, tos[i]);
@@ -1154,7 +1154,7 @@ namespace FenleTix
                                         abEntries = new ADRENTRY[tos.Length];
                                         for (int i = 0; i < tos.Length; i++)
                                         {
-                                            abEntries[i] = new ADRENTRY(4);
+                                            abEntries[i] = new ADRENTRY((int)oneoff.NUM_RECIP_PROPS);
                                             abEntries[i].PropVals[(int)oneoff._DISPLAY_NAME] = new MapiTypes.MapiString(Tags.PR_DISPLAY_NAME, tos[i]);
                                             abEntries[i].PropVals[(int)oneoff._ADDRTYPE] = new MapiTypes.MapiString(Tags.PR_ADDRTYPE, "SMTP");
                                             abEntries[i].PropVals[(int)oneoff._EMAIL_ADDRESS] = new MapiTypes.MapiString(Tags.PR_EMAIL_ADDRESS, tos[i]);
@@ -1416,7 +1416,7 @@ namespace FenleTix
                                         ADRENTRY[] abEntries = new ADRENTRY[tos.Length];
                                         for (int i = 0; i < tos.Length; i++)
                                         {
-                                            abEntries[i] = new ADRENTRY(4);
+                                            abEntries[i] = new ADRENTRY((int)oneoff.NUM_RECIP_PROPS);
                                             abEntries[i].PropVals[(int)oneoff._DISPLAY_NAME] = new MapiTypes.MapiString(Tags.PR_DISPLAY_NAME, tos[i]);
                                             abEntries[i].PropVals[(int)oneoff._ADDRTYPE] = new MapiTypes.MapiString(Tags.PR_ADDRTYPE, "SMTP");
                                             abEntries[i].PropVals[(int)oneoff._EMAIL_ADDRESS] = new MapiTypes.MapiString(Tags.PR_EMAIL_ADDRESS, tos[i]);
@@ -1457,7 +1457,7 @@ namespace FenleTix
                                             abEntries = new ADRENTRY[tos.Length];
                                             for (int i = 0; i < tos.Length; i++)
                                             {
-                                                abEntries[i] = new ADRENTRY(4);
+                                                abEntries[i] = new ADRENTRY((int)oneoff.NUM_RECIP_PROPS);
                                                 abEntries[i].PropVals[(int)oneoff._DISPLAY_NAME] = new MapiTypes.MapiString(Tags.PR_DISPLAY_NAME, tos[i]);
                                                 abEntries[i].PropVals[(int)oneoff._ADDRTYPE] = new MapiTypes.MapiString(Tags.PR_ADDRTYPE, "SMTP");
                                                 abEntries[i].PropVals[(int)oneoff._EMAIL_ADDRESS] = new MapiTypes.MapiString(Tags.PR_EMAIL_ADDRESS, tos[i]);
@@ -1498,7 +1498,7 @@ namespace FenleTix
                                             abEntries = new ADRENTRY[tos.Length];
                                             for (int i = 0; i < tos.Length; i++)
                                             {
-                                                abEntries[i] = new ADRENTRY(4);
+                                                abEntries[i] = new ADRENTRY((int)oneoff.NUM_RECIP_PROPS);
                                                 abEntries[i].PropVals[(int)oneoff._DISPLAY_NAME] = new MapiTypes.MapiString(Tags.PR_DISPLAY_NAME, tos[i]);
                                                 abEntries[i].PropVals[(int)oneoff._ADDRTYPE] = new MapiTypes.MapiString(Tags.PR_ADDRTYPE, "SMTP");
                                                 abEntries[i].PropVals[(int)oneoff._EMAIL_ADDRESS] = new MapiTypes.MapiString(Tags.PR_EMAIL_ADDRESS, tos[i]);
