@@ -1002,7 +1002,7 @@ namespace FenleTix
         {
             try
             {
-                ENTRYID recipientFolder = null;
+                ENTRYID storeId = null;
                 ENTRYID outbox = null;
                 IMAPISession mapiSession;
                 IMAPIFolder outFolder;
@@ -1041,13 +1041,13 @@ namespace FenleTix
                             bool defaultStore = ((MapiBoolean)rows[i, 1]).Value;
                             if (defaultStore)
                             {
-                                recipientFolder = ENTRYID.Create(((MapiBinary)rows[i, 0]).Value);
+                                storeId = ENTRYID.Create(((MapiBinary)rows[i, 0]).Value);
                                 break;
                             }
                         }
                     }
 
-                    hr = mapiSession.OpenEntry(recipientFolder, Guid.Empty, MAPISession.FLAGS.MODIFY, out MAPI.TYPE t, out IUnknown retVal);
+                    hr = mapiSession.OpenEntry(storeId, Guid.Empty, MAPISession.FLAGS.MODIFY, out MAPI.TYPE t, out IUnknown retVal);
 
                     //Open the Default message store
                     using (retVal)
@@ -1323,7 +1323,7 @@ namespace FenleTix
         {
             try
             {
-                ENTRYID recipientFolder = null;
+                ENTRYID storeId = null;
                 ENTRYID outbox = null;
                 IMAPISession mapiSession;
                 IMAPIFolder outFolder;
@@ -1338,7 +1338,7 @@ namespace FenleTix
 
                 doc.LoadXml(EmailXML);
 
-                XmlNodeList _EmailAddresses = doc.SelectNodes("//OutLook/EmailItems/EmailItem");
+                XmlNodeList emailItems = doc.SelectNodes("//OutLook/EmailItems/EmailItem");
                 string to = null, cc = null, bcc = null, subject = null, body = null;
                 bool _AttachByVal = true;
 
@@ -1354,7 +1354,7 @@ namespace FenleTix
 
                 using (mapiSession)
                 {
-                    foreach (XmlNode EmailNode in _EmailAddresses)
+                    foreach (XmlNode EmailNode in emailItems)
                     {
                         hr = mapiSession.GetMsgStoresTable(0, out IMAPITable storesTable);
 
@@ -1369,13 +1369,13 @@ namespace FenleTix
                                 bool isDefaultStore = ((MapiBoolean)msgStoreData[i, 1]).Value;
                                 if (isDefaultStore == true)
                                 {
-                                    recipientFolder = ENTRYID.Create(((MapiBinary)msgStoreData[i, 0]).Value);
+                                    storeId = ENTRYID.Create(((MapiBinary)msgStoreData[i, 0]).Value);
                                     break;
                                 }
                             }
                         }
 
-                        hr = mapiSession.OpenEntry(recipientFolder, Guid.Empty, MAPISession.FLAGS.MODIFY, out MAPI.TYPE t, out IUnknown retVal);
+                        hr = mapiSession.OpenEntry(storeId, Guid.Empty, MAPISession.FLAGS.MODIFY, out MAPI.TYPE t, out IUnknown retVal);
                         using (retVal)
                         {
                             store = (IMsgStore)retVal;
@@ -1554,14 +1554,14 @@ namespace FenleTix
                                         props[0] = new MapiTypes.MapiBoolean(Tags.PR_DELETE_AFTER_SUBMIT, true);
                                         hr = _Msg.SetProps(props, out problems);
 
-                                        XmlNodeList _AttachmetsXML = null;
+                                        XmlNodeList attachmentNodes = null;
 
                                         if (EmailNode.SelectSingleNode("Attachments") != null)
                                         {
-                                            _AttachmetsXML = EmailNode.SelectNodes("Attachments/Attachment");
+                                            attachmentNodes = EmailNode.SelectNodes("Attachments/Attachment");
                                             ArrayList arList = new ArrayList();
 
-                                            foreach (XmlNode DocNode in _AttachmetsXML)
+                                            foreach (XmlNode DocNode in attachmentNodes)
                                             {
                                                 // An Attachment with a FileName attribute is first
                                                 // copied beside its source under that name, so the
@@ -1653,7 +1653,7 @@ namespace FenleTix
                                         }
 
 
-                                        _AttachmetsXML = null;
+                                        attachmentNodes = null;
                                         // The message is submitted directly, without the helper's
                                         // dialog.
                                         hr = _Msg.SubmitMessage(0);
@@ -1707,23 +1707,23 @@ namespace FenleTix
         {
             string toList = "", ccList = "", bccList = "", subject = "", body = "", Attachment = "";
             ArrayList removals = new ArrayList();
-            MAPI33.IMAPISession _MAPI;
+            MAPI33.IMAPISession mapiSession;
             String[] _NotValidRecords = null;
             try
             {
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(EmailXML);
 
-                XmlNodeList _EmailAddresses = doc.SelectNodes("//OutLook/EmailItems/EmailItem");
+                XmlNodeList emailItems = doc.SelectNodes("//OutLook/EmailItems/EmailItem");
 
 
                 MAPI33.MAPI.Initialize(null);
-                Error hr = MAPI.LogonEx(IntPtr.Zero, null, null, MAPI_FLAGS_USEDEFAULT | MAPI.FLAGS.EXTENDED | MAPI.FLAGS.NO_MAIL, out _MAPI);
+                Error hr = MAPI.LogonEx(IntPtr.Zero, null, null, MAPI_FLAGS_USEDEFAULT | MAPI.FLAGS.EXTENDED | MAPI.FLAGS.NO_MAIL, out mapiSession);
 
 
-                using (_MAPI)
+                using (mapiSession)
                 {
-                    foreach (XmlNode DocNode in _EmailAddresses)
+                    foreach (XmlNode DocNode in emailItems)
                     {
                         if (DocNode.SelectSingleNode("To") != null)
                         {
@@ -1750,14 +1750,14 @@ namespace FenleTix
                             body = DocNode.SelectSingleNode("Body").InnerText;
                         }
 
-                        XmlNodeList _AttachmetsXML = null;
+                        XmlNodeList attachmentNodes = null;
 
 
                         if (DocNode.SelectSingleNode("Attachments") != null)
                         {
-                            _AttachmetsXML = DocNode.SelectNodes("Attachments/Attachment");
+                            attachmentNodes = DocNode.SelectNodes("Attachments/Attachment");
 
-                            foreach (XmlNode childDocumentNode in _AttachmetsXML)
+                            foreach (XmlNode childDocumentNode in attachmentNodes)
                             {
 
                                 if (childDocumentNode.Attributes.GetNamedItem("FileName") != null)
@@ -1796,13 +1796,13 @@ namespace FenleTix
                             // If the dialog send with profiles throws, it is retried once without
                             // flags. A failure in that retry propagates, and the removals are not
                             // carried out.
-                            MAPI33.Helpers.Message.Send(MAPI33.Helpers.Message.SendFlags.SimpleDialog | MAPI33.Helpers.Message.SendFlags.UseProfiles, _MAPI, toList.Split(';'), ccList.Split(';'), bccList.Split(';'), subject, body, Attachment.Split(','), ref _NotValidRecords);
+                            MAPI33.Helpers.Message.Send(MAPI33.Helpers.Message.SendFlags.SimpleDialog | MAPI33.Helpers.Message.SendFlags.UseProfiles, mapiSession, toList.Split(';'), ccList.Split(';'), bccList.Split(';'), subject, body, Attachment.Split(','), ref _NotValidRecords);
 
                         }
 
                         catch (Exception)
                         {
-                            MAPI33.Helpers.Message.Send(MAPI33.Helpers.Message.SendFlags.None, _MAPI, toList.Split(';'), ccList.Split(';'), bccList.Split(';'), subject, body, Attachment.Split(','), ref _NotValidRecords);
+                            MAPI33.Helpers.Message.Send(MAPI33.Helpers.Message.SendFlags.None, mapiSession, toList.Split(';'), ccList.Split(';'), bccList.Split(';'), subject, body, Attachment.Split(','), ref _NotValidRecords);
                         }
 
                         foreach (object rval in removals)
@@ -1824,7 +1824,7 @@ namespace FenleTix
                         Attachment = "";
                         doc = null;
                     }
-                    _MAPI.Logoff(IntPtr.Zero, MAPISession.FLAGS.NONE);
+                    mapiSession.Logoff(IntPtr.Zero, MAPISession.FLAGS.NONE);
                 }
             }
 
