@@ -426,12 +426,12 @@ namespace FenleTix
                         string[] tmp = new string[2];
 
 
-                        hr = ab.OpenEntry(eid, Guid.Empty, AddrBook.FLAGS.BEST_ACCESS, out MAPI.TYPE _tp, out obj);
+                        hr = ab.OpenEntry(eid, Guid.Empty, AddrBook.FLAGS.BEST_ACCESS, out MAPI.TYPE type, out obj);
 
 
                         if ((hr == Error.SUCCESS) && (obj != null))
                         {
-                            if (MAPI.TYPE.MAILUSER == _tp)
+                            if (MAPI.TYPE.MAILUSER == type)
                             {
                                 mu = (IMailUser)obj;
                                 Tags[] tags = { Tags.PR_GIVEN_NAME, Tags.PR_SURNAME, Tags.PR_SMTP_ADDRESS, Tags.PR_DISPLAY_NAME, Tags.PR_EMAIL_ADDRESS };
@@ -513,7 +513,7 @@ namespace FenleTix
                             // For a distribution list the list's own display name fills both
                             // slots. So the "address" is the list name, and it survives the
                             // empty-address filter below.
-                            if (MAPI.TYPE.DISTLIST == _tp)
+                            if (MAPI.TYPE.DISTLIST == type)
                             {
                                 dl = (IDistList)obj;
                                 Tags[] tags = { Tags.PR_GIVEN_NAME, Tags.PR_SURNAME, Tags.PR_SMTP_ADDRESS, Tags.PR_EMAIL_ADDRESS, Tags.PR_DISPLAY_NAME };
@@ -826,16 +826,16 @@ namespace FenleTix
                 throw ex;
             }
         }
-        private ENTRYID[] GetEntryIdsFromABEntries(ADRENTRY[] abe, int EmailAddressType)
+        private ENTRYID[] GetEntryIdsFromABEntries(ADRENTRY[] abe, int recipientType)
         {
             try
             {
                 // The array is sized by how many entries carry a matching PR_RECIPIENT_TYPE, not
                 // by how many carry PR_ENTRYID. Slots whose entry has no entry id stay null, and
                 // NormalizeAddressEntries skips those nulls.
-                ENTRYID[] eids = new ENTRYID[GetEntriesLength(abe, EmailAddressType)];
+                ENTRYID[] eids = new ENTRYID[GetEntriesLength(abe, recipientType)];
                 int z = 0;
-                int _EntrySet = 0;
+                int typeIndex = 0;
 
                 for (int i = 0; i < abe.Length; i++)
                 {
@@ -849,21 +849,21 @@ namespace FenleTix
                         if (ae.PropVals[j].PropTag == Tags.PR_ENTRYID)
                         {
                             // Finds the index of PR_RECIPIENT_TYPE in the same entry. If the tag
-                            // is absent, _EntrySet ends at PropVals.Length and the cast below
+                            // is absent, typeIndex ends at PropVals.Length and the cast below
                             // throws, which leads to the message box and an early return.
-                            for (_EntrySet = 0; _EntrySet < ae.PropVals.Length; _EntrySet++)
+                            for (typeIndex = 0; typeIndex < ae.PropVals.Length; typeIndex++)
                             {
-                                if (ae.PropVals[_EntrySet].PropTag == Tags.PR_RECIPIENT_TYPE)
+                                if (ae.PropVals[typeIndex].PropTag == Tags.PR_RECIPIENT_TYPE)
                                 {
                                     break;
                                 }
                             }
                             try
                             {
-                                // Only entries whose recipient type equals EmailAddressType (1 To,
+                                // Only entries whose recipient type equals recipientType (1 To,
                                 // 2 Cc, 3 Bcc) give their entry id. For example, with one To entry
                                 // and two Cc entries, asking for 2 fills two slots.
-                                if (((MapiInt32)ae.PropVals[_EntrySet]).Value == EmailAddressType)
+                                if (((MapiInt32)ae.PropVals[typeIndex]).Value == recipientType)
                                 {
                                     bid = ((MapiBinary)ae.PropVals[j]).Value;
                                 }
@@ -899,10 +899,10 @@ namespace FenleTix
             }
         }
         /// <summary>
-        /// Counts entries whose PR_RECIPIENT_TYPE equals AddressType. Each entry is counted at most
+        /// Counts entries whose PR_RECIPIENT_TYPE equals recipientType. Each entry is counted at most
         /// once.
         /// </summary>
-        private int GetEntriesLength(ADRENTRY[] abe, int AddressType)
+        private int GetEntriesLength(ADRENTRY[] abe, int recipientType)
         {
             try
             {
@@ -914,7 +914,7 @@ namespace FenleTix
 
                     for (int j = 0; j < ae.PropVals.Length; j++)
                     {
-                        if (ae.PropVals[j].PropTag == Tags.PR_RECIPIENT_TYPE && ((MapiInt32)ae.PropVals[j]).Value == AddressType)
+                        if (ae.PropVals[j].PropTag == Tags.PR_RECIPIENT_TYPE && ((MapiInt32)ae.PropVals[j]).Value == recipientType)
                         {
                             _Entries++;
                             break;
@@ -938,29 +938,29 @@ namespace FenleTix
         /// Maps a well title to a MAPI recipient type: to is 1, cc is 2 and bcc is 3, compared
         /// case-insensitively. Anything else gives 0.
         /// </summary>
-        private int GetRecipientType(string Recs)
+        private int GetRecipientType(string title)
         {
             try
             {
-                int _Recs = 0;
+                int type = 0;
 
-                switch (Recs.ToLower())
+                switch (title.ToLower())
                 {
                     case "to":
-                        _Recs = 1;
+                        type = 1;
                         break;
                     case "cc":
-                        _Recs = 2;
+                        type = 2;
                         break;
                     case "bcc":
-                        _Recs = 3;
+                        type = 3;
                         break;
 
                     default:
                         break;
                 }
 
-                return _Recs;
+                return type;
             }
             catch (Exception ex)
             {
@@ -1861,23 +1861,23 @@ namespace FenleTix
                 }
 
 
-                string[] _All = To.Split(';');
-                string[] _Val;
+                string[] names = To.Split(';');
+                string[] pair;
 
                 To = null;
-                foreach (string _Da in _All)
+                foreach (string name in names)
                 {
-                    _Val = ResolveName(_Da, _Handle);
-                    if (_Val == null || _Val.Length == 0)
-                        _Val = new string[] { _Da, _Da };
+                    pair = ResolveName(name, _Handle);
+                    if (pair == null || pair.Length == 0)
+                        pair = new string[] { name, name };
 
                     if (_BELMEVELReturnType == BELMEVELReturnType.BELMEVEL_SMTP_Email_Address)
                     {
-                        To += _Val[1] + ";";
+                        To += pair[1] + ";";
                     }
                     else
                     {
-                        To += _Val[0] + ";";
+                        To += pair[0] + ";";
                     }
 
                 }
