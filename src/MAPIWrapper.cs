@@ -282,7 +282,7 @@ namespace FenleTix
                             if (!String.IsNullOrEmpty(_Rec))
                             {
                                 abEntries[j] = new MAPI33.ADRENTRY((int)oneoff.NUM_RECIP_PROPS);
-                                abEntries[j].PropVals[(int)oneoff._DISPLAY_NAME] = new MAPI33.MapiTypes.MapiString(MAPI33.Tags.PR_DISPLAY_NAME, GetRecipients(RecipientType[i], ToList, CCList, BccList));
+                                abEntries[j].PropVals[(int)oneoff._DISPLAY_NAME] = new MAPI33.MapiTypes.MapiString(MAPI33.Tags.PR_DISPLAY_NAME, _Rec);
                                 abEntries[j].PropVals[(int)oneoff._ADDRTYPE] = new MAPI33.MapiTypes.MapiString(MAPI33.Tags.PR_ADDRTYPE, "SMTP");
                                 // The address is left empty and the list text goes into the
                                 // display name, so the dialog resolves the names itself.
@@ -688,7 +688,7 @@ namespace FenleTix
                             if (!String.IsNullOrEmpty(_Rec))
                             {
                                 abEntries[j] = new MAPI33.ADRENTRY((int)oneoff.NUM_RECIP_PROPS);
-                                abEntries[j].PropVals[(int)oneoff._DISPLAY_NAME] = new MAPI33.MapiTypes.MapiString(MAPI33.Tags.PR_DISPLAY_NAME, GetRecipients(RecipientType[i], ToList, CCList, BccList));
+                                abEntries[j].PropVals[(int)oneoff._DISPLAY_NAME] = new MAPI33.MapiTypes.MapiString(MAPI33.Tags.PR_DISPLAY_NAME, _Rec);
                                 abEntries[j].PropVals[(int)oneoff._ADDRTYPE] = new MAPI33.MapiTypes.MapiString(MAPI33.Tags.PR_ADDRTYPE, "SMTP");
                                 abEntries[j].PropVals[(int)oneoff._EMAIL_ADDRESS] = new MAPI33.MapiTypes.MapiString(MAPI33.Tags.PR_EMAIL_ADDRESS, "");
                                 // The type here is the position plus one, so the pre-filled entry
@@ -1213,7 +1213,7 @@ namespace FenleTix
                                                 }
 
 
-                                                if (attachByVal == true)
+                                                if (attachByVal)
                                                 {
                                                     // Attach method 1 embeds the file bytes. Method 2
                                                     // stores only a path, so the file must still exist
@@ -1367,7 +1367,7 @@ namespace FenleTix
                             for (int i = 0; i <= msgStoreData.GetUpperBound(0); ++i)
                             {
                                 bool isDefaultStore = ((MapiBoolean)msgStoreData[i, 1]).Value;
-                                if (isDefaultStore == true)
+                                if (isDefaultStore)
                                 {
                                     storeId = ENTRYID.Create(((MapiBinary)msgStoreData[i, 0]).Value);
                                     break;
@@ -1569,7 +1569,7 @@ namespace FenleTix
                                                 // the current folder.
                                                 if (DocNode.Attributes.GetNamedItem("FileName") != null)
                                                 {
-                                                    string strVal = DocNode.InnerText.ToString();
+                                                    string strVal = DocNode.InnerText;
                                                     int liLastIndexOf = strVal.LastIndexOf("\\");
                                                     string strPath = liLastIndexOf < 0 ? "." : strVal.Substring(0, liLastIndexOf);
                                                     string AttachFilename = DocNode.Attributes.GetNamedItem("FileName").Value;
@@ -1591,7 +1591,7 @@ namespace FenleTix
                                                         }
 
 
-                                                        if (_AttachByVal == true)
+                                                        if (_AttachByVal)
                                                         {
                                                             props[0] = new MapiTypes.MapiInt32(Tags.PR_ATTACH_METHOD, 1);
                                                             props[1] = new MapiTypes.MapiBinary(Tags.PR_ATTACH_DATA_BIN, LoadFile(strPath + "\\" + AttachFilename));
@@ -1629,7 +1629,7 @@ namespace FenleTix
                                                         }
 
 
-                                                        if (_AttachByVal == true)
+                                                        if (_AttachByVal)
                                                         {
                                                             props[0] = new MapiTypes.MapiInt32(Tags.PR_ATTACH_METHOD, 1);
                                                             props[1] = new MapiTypes.MapiBinary(Tags.PR_ATTACH_DATA_BIN, LoadFile(DocNode.InnerText));
@@ -1762,7 +1762,7 @@ namespace FenleTix
 
                                 if (childDocumentNode.Attributes.GetNamedItem("FileName") != null)
                                 {
-                                    string strVal = childDocumentNode.InnerText.ToString();
+                                    string strVal = childDocumentNode.InnerText;
                                     int liLastIndexOf = strVal.LastIndexOf("\\");
                                     string strPath = liLastIndexOf < 0 ? "." : strVal.Substring(0, liLastIndexOf);
                                     string AttachFilename = childDocumentNode.Attributes.GetNamedItem("FileName").Value;
