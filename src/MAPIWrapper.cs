@@ -448,7 +448,7 @@ namespace FenleTix
                                         // This sentinel tag marks a value that was neither
                                         // MapiString nor MapiUnicode, so non-string properties are
                                         // ignored by the check below.
-                                        Tags tg = Tags.PR_IPM_APPOINTMENT_ENTRYID; //just to get compiled, etc.
+                                        Tags tg = Tags.PR_IPM_APPOINTMENT_ENTRYID;
                                         String vl = "";
                                         if (props[j].GetType() == typeof(MapiString))
                                         {
@@ -528,7 +528,7 @@ namespace FenleTix
                                 {
                                     for (int j = 0; j < props.Length; j++)
                                     {
-                                        Tags tg = Tags.PR_IPM_APPOINTMENT_ENTRYID; //just to get compiled, etc.
+                                        Tags tg = Tags.PR_IPM_APPOINTMENT_ENTRYID;
                                         String vl = "";
                                         if (props[j].GetType() == typeof(MapiString))
                                         {
