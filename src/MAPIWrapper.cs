@@ -1314,6 +1314,26 @@ namespace FenleTix
             return Path.Remove(0, (Path.LastIndexOf("\\") + 1));
         }
         /// <summary>
+        /// Makes each part that did not resolve a one-off SMTP recipient of the given type, in its
+        /// own slot. The five-slot entry puts PR_ENTRYID at index NUM_RECIP_PROPS.
+        /// </summary>
+        private void CreateOneOffs(IAddrBook ab, ADRENTRY[] abEntries, string[] tos, int recipientType)
+        {
+            ENTRYID[] found = GetEntryIdsFromABEntries(abEntries);
+            for (int i = 0; i < tos.Length; i++)
+            {
+                if (found[i] != null)
+                    continue;
+                ab.CreateOneOff(tos[i], "SMTP", tos[i], AddrBook.FLAGS.NONE, out ENTRYID oneOffId);
+                abEntries[i] = new ADRENTRY(5);
+                abEntries[i].PropVals[(int)oneoff._DISPLAY_NAME] = new MapiTypes.MapiString(Tags.PR_DISPLAY_NAME, tos[i]);
+                abEntries[i].PropVals[(int)oneoff._ADDRTYPE] = new MapiTypes.MapiString(Tags.PR_ADDRTYPE, "SMTP");
+                abEntries[i].PropVals[(int)oneoff._EMAIL_ADDRESS] = new MapiTypes.MapiString(Tags.PR_EMAIL_ADDRESS, tos[i]);
+                abEntries[i].PropVals[(int)oneoff._RECIPIENT_TYPE] = new MapiTypes.MapiInt32(Tags.PR_RECIPIENT_TYPE, recipientType);
+                abEntries[i].PropVals[(int)oneoff.NUM_RECIP_PROPS] = new MapiTypes.MapiBinary(Tags.PR_ENTRYID, oneOffId.ab);
+            }
+        }
+        /// <summary>
         /// Sends one message for each //OutLook/EmailItems/EmailItem. Each item supplies To, CC,
         /// Bcc, Subject, Body and Attachments/Attachment children. Values carry over from the
         /// previous item when a child element is missing, because they are only cleared after
@@ -1332,7 +1352,6 @@ namespace FenleTix
                 SPropProblem[] problems;
                 Tags[] tags;
                 MapiTypes.Value[] props;
-                ENTRYID oneOffId;
                 IAttachment att;
                 XmlDocument doc = new XmlDocument();
 
@@ -1427,21 +1446,7 @@ namespace FenleTix
 
                                         if (hr == Error.NOT_FOUND)
                                         {
-                                            // Each part that did not resolve becomes a one-off SMTP
-                                            // recipient in its own slot.
-                                            ENTRYID[] found = GetEntryIdsFromABEntries(abEntries);
-                                            for (int i = 0; i < tos.Length; i++)
-                                            {
-                                                if (found[i] != null)
-                                                    continue;
-                                                hr = ab.CreateOneOff(tos[i], "SMTP", tos[i], AddrBook.FLAGS.NONE, out oneOffId);
-                                                abEntries[i] = new ADRENTRY(5);
-                                                abEntries[i].PropVals[(int)oneoff._DISPLAY_NAME] = new MapiTypes.MapiString(Tags.PR_DISPLAY_NAME, tos[i]);
-                                                abEntries[i].PropVals[(int)oneoff._ADDRTYPE] = new MapiTypes.MapiString(Tags.PR_ADDRTYPE, "SMTP");
-                                                abEntries[i].PropVals[(int)oneoff._EMAIL_ADDRESS] = new MapiTypes.MapiString(Tags.PR_EMAIL_ADDRESS, tos[i]);
-                                                abEntries[i].PropVals[(int)oneoff._RECIPIENT_TYPE] = new MapiTypes.MapiInt32(Tags.PR_RECIPIENT_TYPE, 1);
-                                                abEntries[i].PropVals[(int)oneoff.NUM_RECIP_PROPS] = new MapiTypes.MapiBinary(Tags.PR_ENTRYID, oneOffId.ab);
-                                            }
+                                            CreateOneOffs(ab, abEntries, tos, 1);
                                             hr = ab.ResolveName(IntPtr.Zero, AddrBook.FLAGS.NONE, null, ref abEntries);
                                         }
                                         hr = _Msg.ModifyRecipients(Message.FLAGS.MODRECIP_ADD, abEntries);
@@ -1467,21 +1472,7 @@ namespace FenleTix
 
                                             if (hr == Error.NOT_FOUND)
                                             {
-                                                // Each part that did not resolve becomes a one-off SMTP
-                                                // recipient in its own slot.
-                                                ENTRYID[] found = GetEntryIdsFromABEntries(abEntries);
-                                                for (int i = 0; i < tos.Length; i++)
-                                                {
-                                                    if (found[i] != null)
-                                                        continue;
-                                                    hr = ab.CreateOneOff(tos[i], "SMTP", tos[i], AddrBook.FLAGS.NONE, out oneOffId);
-                                                    abEntries[i] = new ADRENTRY(5);
-                                                    abEntries[i].PropVals[(int)oneoff._DISPLAY_NAME] = new MapiTypes.MapiString(Tags.PR_DISPLAY_NAME, tos[i]);
-                                                    abEntries[i].PropVals[(int)oneoff._ADDRTYPE] = new MapiTypes.MapiString(Tags.PR_ADDRTYPE, "SMTP");
-                                                    abEntries[i].PropVals[(int)oneoff._EMAIL_ADDRESS] = new MapiTypes.MapiString(Tags.PR_EMAIL_ADDRESS, tos[i]);
-                                                    abEntries[i].PropVals[(int)oneoff._RECIPIENT_TYPE] = new MapiTypes.MapiInt32(Tags.PR_RECIPIENT_TYPE, 2);
-                                                    abEntries[i].PropVals[(int)oneoff.NUM_RECIP_PROPS] = new MapiTypes.MapiBinary(Tags.PR_ENTRYID, oneOffId.ab);
-                                                }
+                                                CreateOneOffs(ab, abEntries, tos, 2);
                                             }
                                             hr = _Msg.ModifyRecipients(Message.FLAGS.MODRECIP_ADD, abEntries);
                                         }
@@ -1507,21 +1498,7 @@ namespace FenleTix
                                             hr = ab.ResolveName(IntPtr.Zero, AddrBook.FLAGS.NONE, null, ref abEntries);
                                             if (hr == Error.NOT_FOUND)
                                             {
-                                                // Each part that did not resolve becomes a one-off SMTP
-                                                // recipient in its own slot.
-                                                ENTRYID[] found = GetEntryIdsFromABEntries(abEntries);
-                                                for (int i = 0; i < tos.Length; i++)
-                                                {
-                                                    if (found[i] != null)
-                                                        continue;
-                                                    hr = ab.CreateOneOff(tos[i], "SMTP", tos[i], AddrBook.FLAGS.NONE, out oneOffId);
-                                                    abEntries[i] = new ADRENTRY(5);
-                                                    abEntries[i].PropVals[(int)oneoff._DISPLAY_NAME] = new MapiTypes.MapiString(Tags.PR_DISPLAY_NAME, tos[i]);
-                                                    abEntries[i].PropVals[(int)oneoff._ADDRTYPE] = new MapiTypes.MapiString(Tags.PR_ADDRTYPE, "SMTP");
-                                                    abEntries[i].PropVals[(int)oneoff._EMAIL_ADDRESS] = new MapiTypes.MapiString(Tags.PR_EMAIL_ADDRESS, tos[i]);
-                                                    abEntries[i].PropVals[(int)oneoff._RECIPIENT_TYPE] = new MapiTypes.MapiInt32(Tags.PR_RECIPIENT_TYPE, 3);
-                                                    abEntries[i].PropVals[(int)oneoff.NUM_RECIP_PROPS] = new MapiTypes.MapiBinary(Tags.PR_ENTRYID, oneOffId.ab);
-                                                }
+                                                CreateOneOffs(ab, abEntries, tos, 3);
                                             }
                                             hr = _Msg.ModifyRecipients(Message.FLAGS.MODRECIP_ADD, abEntries);
                                         }
